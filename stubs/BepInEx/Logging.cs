@@ -16,8 +16,8 @@ namespace BepInEx.Logging
         }
     }
 
-    /// A log source: each call prints "[Level  :    Source] text" on Console.Out (level padded
-    /// to 7 on the right, source to 10 on the left, as in "[Info   :   BepInEx]").
+    /// A log source: each call prints "[Level  :Source] text" on Console.Out (level padded to 7
+    /// on the right, as in "[Info   :TelneRex]").
     public class ManualLogSource
     {
         public string SourceName { get; }
