@@ -375,6 +375,9 @@ namespace TelneRex
             catch (Exception e) { Plugin.Warn(piece.name + ": cooking station failed: " + e.Message); }
         }
 
+        // Spits belong to the larger mod, which this source does not hold; nothing is added here.
+        internal static void MakeSpits(GameObject piece, Meta meta) { }
+
         // Target boxes route Hover/Use to the station: the declared pot box plus narrow, elevated rig colliders.
         static int AddTargets(GameObject piece, Meta meta)
         {
