@@ -5,14 +5,14 @@ namespace TelneRex
 {
     /// Icons that match our geometry. The visible parts are rendered offscreen instead: a throwaway
     /// camera and lamp, and a throwaway root at y=8000 on layer 31, which only that camera and lamp see.
-    /// Parts come from the rh_new child only.
+    /// Parts are the renderers the builder hands over: rh_new and the leaf visuals.
     /// No graphics device: this returns null and the piece keeps its vanilla icon.
     internal static class Icon
     {
         private const int Layer = 31;
         private const int Size = 128;
 
-        internal static Sprite Render(GameObject piece, string key)
+        internal static Sprite Render(GameObject piece, string key, System.Collections.Generic.List<MeshRenderer> parts)
         {
             if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return null;
             GameObject stage = null; GameObject camGo = null; GameObject lightGo = null;
@@ -28,11 +28,10 @@ namespace TelneRex
                 // Parts are posed relative to the piece root, so the piece's own world position
                 // and rotation do not move or turn the icon.
                 Matrix4x4 worldToRoot = piece.transform.worldToLocalMatrix;
-                foreach (MeshRenderer mr in piece.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (MeshRenderer mr in parts)
                 {
                     MeshFilter mf = mr.GetComponent<MeshFilter>();
                     if (mf == null || mf.sharedMesh == null || mr.transform.parent == null) continue;
-                    if (mr.transform.parent.name != "rh_new") continue;
                     // the part's pose relative to the piece root
                     Matrix4x4 l2r = worldToRoot * mr.transform.localToWorldMatrix;
                     GameObject part = new GameObject("icon_part");
