@@ -293,6 +293,8 @@ namespace UnityEngine
     {
         internal GameObject m_gameObject;
         internal bool m_awoken;
+        // A behaviour's switch, kept here so it is engine state and not a field of the behaviour.
+        internal bool m_enabled = true;
 
         public GameObject gameObject { get { return m_gameObject; } }
         public Transform transform { get { return m_gameObject.m_transform; } }
@@ -326,7 +328,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
         public bool isActiveAndEnabled { get { return enabled && gameObject.activeInHierarchy; } }
     }
 
@@ -532,6 +534,7 @@ namespace UnityEngine
                 if (c is Transform) continue;
                 Component n = (Component)Activator.CreateInstance(c.GetType(), true);
                 n.m_gameObject = dst;
+                n.m_enabled = c.m_enabled;
                 dst.m_components.Add(n);
                 map[c] = n;
                 pairs.Add(new KeyValuePair<Component, Component>(c, n));
@@ -549,7 +552,7 @@ namespace UnityEngine
                 bool engine = t.Namespace != null && t.Namespace.StartsWith("UnityEngine", StringComparison.Ordinal);
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsInitOnly) continue;
+                    if (f.IsInitOnly) continue;
                     if (!engine && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     f.SetValue(dst, Remap(f.GetValue(src), map));
                 }

@@ -509,7 +509,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        [SerializeField] private bool m_enabled = true;
         [SerializeField] private Material[] m_materials = new Material[0];
         [SerializeField] private ShadowCastingMode m_shadows = ShadowCastingMode.On;
         [SerializeField] private bool m_receiveShadows = true;
@@ -608,7 +607,7 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         [SerializeField] private Mesh m_mesh;
-        [NonSerialized] private Mesh m_own;   // the copy handed out by mesh (a clone makes its own)
+        private Mesh m_own;   // the copy handed out by mesh (a clone makes its own)
 
         public Mesh sharedMesh { get { return m_mesh; } set { m_mesh = value; } }
 
