@@ -35,11 +35,9 @@ public class Terminal : MonoBehaviour
     {
         public string Command;
         public string Description;
-        public bool IsCheat, IsNetwork, OnlyServer, IsSecret, AllowInDevBuild, RemoteCommand;
-        public bool AlwaysRefreshTabOptions, OnlyAdmin, SkipAllowedCheck;
         private readonly ConsoleEvent m_action;
-        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
+        /// The flags and the tab-options fetcher are the game's; nothing here reads them.
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
             bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool remoteCommand = false,
             ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool onlyAdmin = false,
@@ -48,16 +46,6 @@ public class Terminal : MonoBehaviour
             Command = command.ToLowerInvariant();
             Description = description;
             m_action = action;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
-            IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            RemoteCommand = remoteCommand;
-            m_tabOptionsFetcher = optionsFetcher;
-            AlwaysRefreshTabOptions = alwaysRefreshTabOptions;
-            OnlyAdmin = onlyAdmin;
-            SkipAllowedCheck = skipAllowedCheck;
             commands[Command] = this;
         }
 
@@ -65,8 +53,6 @@ public class Terminal : MonoBehaviour
         {
             if (m_action != null) m_action(args);
         }
-
-        public List<string> GetTabOptions() { return m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : null; }
     }
 
     /// Every registered command by name (case-insensitive).

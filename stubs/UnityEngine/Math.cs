@@ -110,12 +110,6 @@ namespace UnityEngine
             return dist <= maxDistanceDelta || dist == 0f ? target : current + d / dist * maxDistanceDelta;
         }
 
-        public static Vector3 ClampMagnitude(Vector3 v, float maxLength)
-        {
-            float sq = v.sqrMagnitude;
-            return sq > maxLength * maxLength ? v / MathF.Sqrt(sq) * maxLength : v;
-        }
-
         public static Vector3 Project(Vector3 v, Vector3 onNormal)
         {
             float sq = onNormal.sqrMagnitude;
@@ -285,32 +279,6 @@ namespace UnityEngine
             }
         }
 
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float cos = Dot(a, b);
-            if (cos < 0f)
-            {
-                // Take the short way round.
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                cos = -cos;
-            }
-            float wa, wb;
-            if (cos > 0.9995f)
-            {
-                wa = 1f - t;
-                wb = t;
-            }
-            else
-            {
-                float theta = MathF.Acos(cos);
-                float sin = MathF.Sin(theta);
-                wa = MathF.Sin((1f - t) * theta) / sin;
-                wb = MathF.Sin(t * theta) / sin;
-            }
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
-        }
-
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
@@ -385,9 +353,7 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
 
-        public void SetColumn(int i, Vector4 v) => (this[0, i], this[1, i], this[2, i], this[3, i]) = (v.x, v.y, v.z, v.w);
         public void SetRow(int i, Vector4 v) => (this[i, 0], this[i, 1], this[i, 2], this[i, 3]) = (v.x, v.y, v.z, v.w);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
@@ -408,13 +374,6 @@ namespace UnityEngine
             m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
-        // Full projective transform, divided by the resulting w.
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-            return new Vector3(r.x, r.y, r.z) / r.w;
-        }
 
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -460,19 +419,6 @@ namespace UnityEngine
                 m20 = 2f * (xz - wy), m21 = 2f * (yz + wx), m22 = 1f - 2f * (xx + yy),
                 m33 = 1f,
             };
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var r = new Matrix4x4();
-                for (int i = 0; i < 4; i++)
-                {
-                    r.SetRow(i, GetColumn(i));
-                }
-                return r;
-            }
         }
 
         // General inverse from 2x2 sub-determinants (Laplace expansion); zero if singular.
@@ -580,14 +526,6 @@ namespace UnityEngine
             return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
         }
 
-        public bool Intersects(Bounds b)
-        {
-            Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-            return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-        }
-
-        public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-
         public override string ToString() => "Center: " + m_center + ", Extents: " + m_extents;
     }
 
@@ -598,10 +536,6 @@ namespace UnityEngine
 
         public Rect(float x, float y, float width, float height) => (this.x, this.y, this.width, this.height) = (x, y, width, height);
 
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
         public Vector2 size => new Vector2(width, height);
         public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
 
@@ -626,7 +560,6 @@ namespace UnityEngine
         public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color grey => gray;
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
 
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -659,7 +592,6 @@ namespace UnityEngine
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
         public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
 
         public static float Abs(float f) => MathF.Abs(f);
@@ -701,17 +633,9 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
 
         // t wrapped into [0, length).
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - MathF.Abs(t - length);
-        }
 
         // Shortest signed difference between two angles in degrees, in (-180, 180].
         public static float DeltaAngle(float current, float target)
@@ -723,12 +647,6 @@ namespace UnityEngine
         public static float MoveTowards(float current, float target, float maxDelta) =>
             MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
 
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float d = DeltaAngle(current, target);
-            return -maxDelta < d && d < maxDelta ? target : MoveTowards(current, current + d, maxDelta);
-        }
-
         public static bool Approximately(float a, float b) =>
             MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
 
@@ -736,15 +654,7 @@ namespace UnityEngine
         public static float Floor(float f) => MathF.Floor(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
-        public static float SmoothStep(float from, float to, float t)
-        {
-            t = Clamp01(t);
-            t = t * t * (3f - 2f * t);
-            return from + (to - from) * t;
-        }
     }
 }

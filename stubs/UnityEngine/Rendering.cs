@@ -145,23 +145,6 @@ namespace UnityEngine
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        // Per-vertex normals: the area-weighted sum of the face normals of the triangles using the vertex.
-        public void RecalculateNormals()
-        {
-            Vector3[] n = new Vector3[m_vertices.Length];
-            foreach (int[] s in m_submeshes)
-            {
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    Vector3 a = m_vertices[s[i]], b = m_vertices[s[i + 1]], c = m_vertices[s[i + 2]];
-                    Vector3 f = Vector3.Cross(b - a, c - a);   // length = twice the area
-                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
-                }
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 0f ? n[i].normalized : Vector3.zero;
-            m_normals = n;
-        }
-
         // Per-vertex tangents from the UV (channel 0) gradients of the triangles, made perpendicular to the
         // normal; w is the handedness (bitangent = cross(normal, tangent) * w).
         public void RecalculateTangents()
@@ -309,7 +292,6 @@ namespace UnityEngine
         public void SetInteger(string n, int value) { m_ints[n] = value; }
 
         public Vector4 GetVector(string n) { return Get(m_vectors, n, new Vector4(0f, 0f, 0f, 0f)); }
-        public void SetVector(string n, Vector4 value) { m_vectors[n] = value; }
         public Color GetColor(string n) { Vector4 v; return m_vectors.TryGetValue(n, out v) ? new Color(v.x, v.y, v.z, v.w) : new Color(0f, 0f, 0f, 1f); }
         public void SetColor(string n, Color value) { m_vectors[n] = new Vector4(value.r, value.g, value.b, value.a); }
 
@@ -320,7 +302,6 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string n) { return Get(m_offsets, n, new Vector2(0f, 0f)); }
         public void SetTextureOffset(string n, Vector2 value) { m_offsets[n] = value; }
 
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
 
         public void EnableKeyword(string keyword) { m_keywords.Add(keyword); }
@@ -341,7 +322,6 @@ namespace UnityEngine
         public int height { get { return m_height; } }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     // CPU-side pixels, row 0 at the bottom. Apply has no GPU to upload to.
@@ -388,8 +368,6 @@ namespace UnityEngine
         private static byte B(float f) { return (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f); }
         private static Color ToColor(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
 
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
-
         public Color32[] GetPixels32() { Readable(); return (Color32[])m_pixels.Clone(); }
 
         public void SetPixels32(Color32[] colors)
@@ -399,49 +377,11 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) m_pixels[i] = Fit(colors[i]);
         }
 
-        public Color[] GetPixels()
-        {
-            Readable();
-            Color[] c = new Color[m_pixels.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = ToColor(m_pixels[i]);
-            return c;
-        }
-
         public void SetPixels(Color[] colors)
         {
             Readable();
             if (colors == null || colors.Length != m_pixels.Length) throw new ArgumentException("SetPixels needs " + m_pixels.Length + " pixels");
             for (int i = 0; i < colors.Length; i++) m_pixels[i] = Fit(To32(colors[i]));
-        }
-
-        // Coordinates outside the texture follow the wrap mode.
-        public Color GetPixel(int x, int y)
-        {
-            Readable();
-            return ToColor(m_pixels[Wrap(y, m_height) * m_width + Wrap(x, m_width)]);
-        }
-
-        // Writes outside the texture are ignored.
-        public void SetPixel(int x, int y, Color color)
-        {
-            Readable();
-            if (x < 0 || y < 0 || x >= m_width || y >= m_height) return;
-            m_pixels[y * m_width + x] = Fit(To32(color));
-        }
-
-        private int Wrap(int i, int n)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Clamp: return Math.Clamp(i, 0, n - 1);
-                case TextureWrapMode.Mirror:
-                    int p = ((i % (2 * n)) + 2 * n) % (2 * n);
-                    return p < n ? p : 2 * n - 1 - p;
-                case TextureWrapMode.MirrorOnce:
-                    int m = i < 0 ? -i - 1 : i;
-                    return Math.Min(m, n - 1);
-                default: return ((i % n) + n) % n;
-            }
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -516,8 +456,6 @@ namespace UnityEngine
 
         public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
         public ShadowCastingMode shadowCastingMode { get { return m_shadows; } set { m_shadows = value; } }
-        public bool receiveShadows { get { return m_receiveShadows; } set { m_receiveShadows = value; } }
-        public bool isVisible { get { return false; } }   // nothing is ever drawn
 
         public Material[] sharedMaterials
         {
@@ -651,17 +589,6 @@ namespace UnityEngine
             return lods;
         }
 
-        public void SetLODs(LOD[] lods)
-        {
-            lods = lods ?? new LOD[0];
-            m_heights = new float[lods.Length];
-            m_renderers = new List<Renderer[]>();
-            for (int i = 0; i < lods.Length; i++)
-            {
-                m_heights[i] = lods[i].screenRelativeTransitionHeight;
-                m_renderers.Add(lods[i].renderers == null ? new Renderer[0] : (Renderer[])lods[i].renderers.Clone());
-            }
-        }
     }
 
     // Camera settings. Render has nothing to draw: it only clears the target texture.
@@ -683,17 +610,6 @@ namespace UnityEngine
         public bool allowHDR { get { return m_hdr; } set { m_hdr = value; } }
         public bool allowMSAA { get { return m_msaa; } set { m_msaa = value; } }
         public RenderTexture targetTexture { get; set; }
-
-        public float aspect
-        {
-            get
-            {
-                if (m_aspect > 0f) return m_aspect;
-                RenderTexture t = targetTexture;
-                return t != null ? (float)t.width / t.height : 16f / 9f;
-            }
-            set { m_aspect = value; }
-        }
 
         // The first enabled camera on an active object tagged "MainCamera".
         public static Camera main
