@@ -360,14 +360,6 @@ namespace UnityEngine
             return c;
         }
 
-        private static Color32 To32(Color c)
-        {
-            return new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        }
-
-        private static byte B(float f) { return (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f); }
-        private static Color ToColor(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
-
         public Color32[] GetPixels32() { Readable(); return (Color32[])m_pixels.Clone(); }
 
         public void SetPixels32(Color32[] colors)
@@ -375,13 +367,6 @@ namespace UnityEngine
             Readable();
             if (colors == null || colors.Length != m_pixels.Length) throw new ArgumentException("SetPixels32 needs " + m_pixels.Length + " pixels");
             for (int i = 0; i < colors.Length; i++) m_pixels[i] = Fit(colors[i]);
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            Readable();
-            if (colors == null || colors.Length != m_pixels.Length) throw new ArgumentException("SetPixels needs " + m_pixels.Length + " pixels");
-            for (int i = 0; i < colors.Length; i++) m_pixels[i] = Fit(To32(colors[i]));
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -451,7 +436,6 @@ namespace UnityEngine
     {
         [SerializeField] private Material[] m_materials = new Material[0];
         [SerializeField] private ShadowCastingMode m_shadows = ShadowCastingMode.On;
-        [SerializeField] private bool m_receiveShadows = true;
         private readonly List<Material> m_instances = new List<Material>();   // copies made by material/materials
 
         public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
@@ -599,7 +583,6 @@ namespace UnityEngine
         [SerializeField] private CameraClearFlags m_clear = CameraClearFlags.Skybox;
         [SerializeField] private Color m_background = new Color(0f, 0f, 0f, 1f);
         [SerializeField] private bool m_hdr = true, m_msaa = true;
-        private float m_aspect = -1f;   // negative: follow the target texture (16:9 without one)
 
         public float fieldOfView { get { return m_fov; } set { m_fov = value; } }
         public float nearClipPlane { get { return m_near; } set { m_near = value; } }
