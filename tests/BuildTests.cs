@@ -414,4 +414,31 @@ public class BuildTests
         Assert.False(Plugin.s_pieces["VRH_vd_pier"].GetComponent<Piece>().m_allowRotatedOverlap);
         Assert.Contains(Boot.Log, kv => kv.Value == "TelneRex: VRH_floor_aligned_SW: rotated overlap inherited=False; A/B side B: enabled.");
     }
+
+    [Fact]
+    public void ObjLoaderFansFacesTurnsWindingToTheNormalsAndRefusesBadIndices()
+    {
+        string dir = Content.TempDir();
+        string good = Path.Combine(dir, "good.obj"), bad = Path.Combine(dir, "bad.obj"), empty = Path.Combine(dir, "empty.obj");
+        // A unit quad on the model's ground (Z up), listed once each way round with an up normal, then a
+        // degenerate triangle and one by negative indices without normals.
+        File.WriteAllLines(good, new[] { "# quad", "v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "vn 0 0 1", "vt 0 0",
+            "f 1/1/1 2/1/1 3/1/1 4/1/1", "f 4//1 3//1 2//1 1//1", "f 1 2 2", "f -4 -3 -2" });
+        File.WriteAllLines(bad, new[] { "v 0 0 0", "v 1 0 0", "f 1 2 3" });
+        File.WriteAllLines(empty, new[] { "v 0 0 0", "vn 0 0 1" });
+
+        Obj.Result r = Obj.Load(good, "m");
+        Assert.Equal(5, r.Triangles);
+        Assert.Equal(3, r.Reordered);
+        Assert.Equal(15, r.Mesh.vertexCount);
+        Near(V(0.5f, 0f, 0.5f), r.Mesh.bounds.center);
+        Near(V(1f, 0f, 1f), r.Mesh.bounds.size);
+        Vector3[] v = r.Mesh.vertices, n = r.Mesh.normals;
+        int[] t = r.Mesh.triangles;
+        for (int i = 0; i < t.Length; i += 3)
+            Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]]) > 0f, "triangle " + i / 3 + " faces against its normal");
+        Near(Vector3.up, n[0]);
+        Assert.Equal("index 3 out of range", Assert.Throws<FormatException>(() => Obj.Load(bad, "b")).Message);
+        Assert.Null(Obj.Load(empty, "e"));
+    }
 }
