@@ -50,15 +50,9 @@ public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "door";
 
-    private ZDO Zdo()
-    {
-        ZNetView nview = GetComponent<ZNetView>();
-        return nview != null && nview.IsValid() ? nview.GetZDO() : null;
-    }
-
     public string GetHoverText()
     {
-        ZDO zdo = Zdo();
+        ZDO zdo = ZNetView.LiveZdo(this);
         return GameText.Localize(m_name) + "\n[E] " + (zdo == null || zdo.GetInt("state", 0) == 0 ? "Open" : "Close");
     }
 
@@ -67,7 +61,7 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     /// Closed opens away from the user (-1 when the user stands behind the door's forward); open closes.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        ZDO zdo = Zdo();
+        ZDO zdo = ZNetView.LiveZdo(this);
         if (hold || zdo == null) return false;
         if (zdo.GetInt("state", 0) != 0)
         {
@@ -98,15 +92,9 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public GameObject m_enabledObjectHigh;
     public SmokeSpawner m_smokeSpawner;
 
-    private ZDO Zdo()
-    {
-        ZNetView nview = GetComponent<ZNetView>();
-        return nview != null && nview.IsValid() ? nview.GetZDO() : null;
-    }
-
     public float GetFuel()
     {
-        ZDO zdo = Zdo();
+        ZDO zdo = ZNetView.LiveZdo(this);
         return zdo != null ? zdo.GetFloat("fuel", m_startFuel) : 0f;
     }
 
@@ -122,7 +110,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     /// Adds one fuel when there is room for it.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        ZDO zdo = Zdo();
+        ZDO zdo = ZNetView.LiveZdo(this);
         if (hold || zdo == null) return false;
         float fuel = GetFuel();
         if (fuel + 1f > m_maxFuel) return false;

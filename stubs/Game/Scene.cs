@@ -92,6 +92,13 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() { return m_zdo != null; }
     public ZDO GetZDO() { return m_zdo; }
+
+    /// The ZDO of a component's live object, or null when it has no valid view.
+    internal static ZDO LiveZdo(Component c)
+    {
+        ZNetView nview = c.GetComponent<ZNetView>();
+        return nview != null && nview.IsValid() ? nview.GetZDO() : null;
+    }
 }
 
 public static class StringExtensionMethods
