@@ -31,8 +31,11 @@ namespace TelneRex
             var flags = System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
             foreach (var method in patchClass.GetMethods(flags))
             {
-                var attrs = HarmonyMethodExtensions.GetFromMethod(method);
-                // Methods with no Harmony attributes are helpers and are skipped silently.
+                // The class-level attributes come first, so the method's own values win in Merge.
+                var attrs = HarmonyMethodExtensions.GetFromType(patchClass);
+                attrs.AddRange(HarmonyMethodExtensions.GetFromMethod(method));
+                // Methods with no Harmony attributes, on them or their class, are helpers and are
+                // skipped silently.
                 if (attrs == null || attrs.Count == 0) continue;
                 // Merge folds the class-level and method-level attributes into one target
                 // description; method-level values win where both are set.

@@ -43,6 +43,20 @@ namespace Tests
             private static void Doubled(ref int __result) { __result *= 2; }
         }
 
+        public static class ClassTarget
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static int Answer() { return 1; }
+        }
+
+        // The target stands on the class; the method is marked postfix alone.
+        [HarmonyPatch(typeof(ClassTarget), "Answer")]
+        internal static class ClassLevelPatch
+        {
+            [HarmonyPostfix]
+            private static void Tripled(ref int __result) { __result *= 3; }
+        }
+
         [Fact]
         public void SafePatchReportsAMissingTargetAndAppliesTheRest()
         {
@@ -51,6 +65,8 @@ namespace Tests
             Assert.Equal(1, missing);
             Assert.Equal("MixedPatches: Target.NoSuchMethod not found (game update?) - Gone is OFF.", Assert.Single(warnings));
             Assert.Equal(2, Target.Answer());
+            Assert.Equal(0, SafePatch.Apply(new Harmony("tests.safepatch"), typeof(ClassLevelPatch), m => warnings.Add(m), null));
+            Assert.Equal(3, ClassTarget.Answer());
         }
     }
 }
