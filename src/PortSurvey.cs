@@ -153,7 +153,7 @@ namespace TelneRex
 
             var csv = new StringBuilder("support_id,x_m,z_m,deck_bearing_y_m,bed_y_m\n");
             int missing = 0;
-            float lowest = 0f;
+            float lowest = 999f;
             float highest = -999f;
             foreach (var row in Points)
             {
