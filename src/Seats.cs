@@ -9,9 +9,10 @@ namespace TelneRex
     /// How far anyone sitting on our seats is lowered.
     ///
     /// The drop is measured from the vanilla chairs: for each, the top of the lowest
-    /// non-trigger collider at or above its attach point (whose footprint covers it) is
-    /// compared with the attach point, and the median of those distances is used. The
-    /// SeatLower setting adds to it. When no chair can be measured the drop stays 0.
+    /// non-trigger collider at, above or up to 0.02 m below its attach point (whose
+    /// footprint covers it) is compared with the attach point, and the median of those
+    /// distances is used. The SeatLower setting adds to it. When no chair can be measured
+    /// the drop stays 0.
     /// </summary>
     internal static partial class Seats
     {
@@ -92,9 +93,9 @@ namespace TelneRex
                         if (lb.max.y < best) best = lb.max.y;
                     }
                     string line = "seat calibration: " + name + " attach " + F(ap.x) + "," + F(ap.y) + "," + F(ap.z) + "; colliders: " + string.Join(" | ", report.ToArray());
-                    // Only drops from 0 up to but not including 0.8 m are kept; a larger gap means
-                    // the collider found is not the seat.
-                    if (!float.IsInfinity(best) && best - ap.y >= 0f && best - ap.y < 0.8f)
+                    // Only drops from -0.02 m (the tolerance above) up to but not including 0.8 m
+                    // are kept; a larger gap means the collider found is not the seat.
+                    if (!float.IsInfinity(best) && best - ap.y >= -0.02f && best - ap.y < 0.8f)
                     {
                         drops.Add(best - ap.y);
                         line += " -> seat top " + F(best) + ", drop " + F(best - ap.y);
